@@ -94,7 +94,7 @@ public sealed class App : IDisposable
 
     public void Dispose()
     {
-        try { Process.Start("kill", "-TERM -" + proc.Id).WaitForExit(); proc.WaitForExit(5000); } catch { }
+        try { Process.Start("kill", "-TERM -- -" + proc.Id).WaitForExit(); proc.WaitForExit(5000); } catch { }
         try { Directory.Delete(Home, true); } catch { }
     }
 }

@@ -30,8 +30,8 @@ static class Cleaner
 			if (string.IsNullOrEmpty(dir) || !Path.IsPathRooted(dir)) return false;
 			// Trailing backslashes are trimmed so that "C:\" becomes "C:" and counts as one part,
 			// not two.
-			var full = Path.GetFullPath(dir).TrimEnd('\\');
-			var parts = full.Split('\\');
+			var full = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar);
+			var parts = full.Split(Path.DirectorySeparatorChar);
 			// "C:\Windows" splits into two parts and is refused. "C:\Windows\Temp" has three parts
 			// and passes. Drive roots and top-level folders are therefore never cleaned.
 			return parts.Length >= 3 && Directory.Exists(full);
@@ -202,4 +202,13 @@ static class Cleaner
 		}
 		return l;
 	}
+}
+
+// One kind of junk: the folders it lives in, or the recycle bin.
+class CleanCat
+{
+	public string Id, Name, Hint;
+	public bool Default, Recycle;
+	public int MinAgeMinutes;
+	public List<string> Dirs = new List<string>();
 }

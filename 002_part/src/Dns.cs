@@ -43,7 +43,7 @@ static class Dns
 		try
 		{
 			using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
-			{ s.Connect("1.1.1.1", 53); local = ((IPEndPoint)s.LocalEndPoint).Address; }
+			{ s.Connect(Engine.Net("1.1.1.1"), 53); local = ((IPEndPoint)s.LocalEndPoint).Address; }
 			foreach (var n in NetworkInterface.GetAllNetworkInterfaces())
 			{
 				if (n.OperationalStatus != OperationalStatus.Up || n.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
@@ -94,7 +94,7 @@ static class Dns
 			{
 				// A reply slower than 1 s throws and becomes -1.
 				u.Client.ReceiveTimeout = 1000;
-				u.Connect(IPAddress.Parse(server), 53);
+				u.Connect(IPAddress.Parse(Engine.Net(server)), 53);
 				var sw = Stopwatch.StartNew();
 				u.Send(q.ToArray(), q.Count);
 				IPEndPoint ep = null;

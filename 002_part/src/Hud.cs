@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 // اللوحة الصغيرة جوه اللعبة: الفريمات وحرارة كارت الشاشة في ركن الشاشة.
@@ -85,14 +86,15 @@ class HudForm : Form
         {
             if (Settings.Bool("overlayFps"))
                 g.DrawString((line.Count > 0 ? line[line.Count - 1] : 0) + " FPS", big, fg, 6, 2);
-            else if (line.Count > 1)
+            else if (line.Count > 0)
             {
-                // The graph: the last 40 readings, scaled to the highest.
+                // The graph: the last 40 readings, scaled to the highest; one reading is a flat line.
                 var top = Math.Max(30, line.Max());
-                var pts = new PointF[line.Count];
+                var pts = new List<PointF>();
                 for (var i = 0; i < line.Count; i++)
-                    pts[i] = new PointF(6 + i * (Width - 12f) / 39, 30 - line[i] * 26f / top);
-                using (var pen = new Pen(ForeColor, 2)) g.DrawLines(pen, pts);
+                    pts.Add(new PointF(6 + i * (Width - 12f) / 39, 30 - line[i] * 26f / top));
+                if (pts.Count == 1) pts.Add(new PointF(Width - 6, pts[0].Y));
+                using (var pen = new Pen(ForeColor, 2)) g.DrawLines(pen, pts.ToArray());
             }
             g.DrawString("GPU " + (temp > 0 ? Math.Round(temp) + "°" : "--"), small, dim, 6, 32);
         }

@@ -26,7 +26,7 @@ static class MatchPrep {
             // 2 and 12 s.
             for (int i = 0; i < count; i++) {
                 try {
-                    var reply = pinger.Send("1.1.1.1", 1000);
+                    var reply = pinger.Send(Engine.Net("1.1.1.1"), 1000);
                     if (reply != null && reply.Status == IPStatus.Success) samples.Add(reply.RoundtripTime); else lost++;
                 } catch { lost++; }
                 System.Threading.Thread.Sleep(200); // spread out, not a burst of 10

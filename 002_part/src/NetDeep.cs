@@ -57,7 +57,7 @@ static class NetDeep {
     private static int Reach(string host) {
         try {
             IPAddress ip = null;
-            foreach (var a in System.Net.Dns.GetHostAddresses(host)) {
+            foreach (var a in System.Net.Dns.GetHostAddresses(Engine.Net(host))) {
                 if (a.AddressFamily == AddressFamily.InterNetwork) { ip = a; break; }
             }
             // Only IPv4 addresses are tried, so a host that resolves to IPv6 alone returns -1.
@@ -132,7 +132,7 @@ static class NetDeep {
             int[] centres = new int[Centres.Length];
             var workers = new List<Thread>();
             if (gateway != null) workers.Add(new Thread(() => { home = Pings(gateway, 15); }));
-            workers.Add(new Thread(() => { world = Pings("1.1.1.1", 15); }));
+            workers.Add(new Thread(() => { world = Pings(Engine.Net("1.1.1.1"), 15); }));
             for (int i = 0; i < Centres.Length; i++) { int k = i; workers.Add(new Thread(() => { centres[k] = Reach(Centres[k][1]); })); }
             foreach (var t in workers) { t.IsBackground = true; t.Start(); }
             // Joins run one after another, each waiting up to 12 s. Background threads left

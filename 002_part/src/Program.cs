@@ -36,10 +36,10 @@ static class Program
         }
 
         var menu = new ContextMenuStrip();
-        menu.Items.Add("افتح اللوحة", null, delegate { Open(Server.Url); });
+        menu.Items.Add("افتح اللوحة", null, delegate { Online.Show(Server.Url); });
         menu.Items.Add("خروج", null, delegate { QuitSoon(); });
         tray = new NotifyIcon { Icon = SystemIcons.Application, Text = App, ContextMenuStrip = menu, Visible = true };
-        tray.DoubleClick += delegate { Open(Server.Url); };
+        tray.DoubleClick += delegate { Online.Show(Server.Url); };
 
         Server.Start(Path.Combine(Path.GetDirectoryName(Exe), "ui"));
         Translator.Start();
@@ -54,13 +54,8 @@ static class Program
         updates.Tick += delegate { if (Settings.Bool("autoUpdate")) ThreadPool.QueueUserWorkItem(delegate { Update.Check(); }); };
         updates.Start();
 
-        if (Array.IndexOf(args, "--tray") < 0) Open(Server.Url);
+        if (Array.IndexOf(args, "--tray") < 0) Online.Show(Server.Url);
         Application.Run();
-    }
-
-    static void Open(string url)
-    {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
     }
 
     /// <summary>Runs a on the UI thread later; whatever it throws stays inside.</summary>
@@ -90,7 +85,7 @@ static class Program
         if (!Uri.TryCreate(url, UriKind.Absolute, out u) || u.Scheme != "https"
             || !Uri.TryCreate(Environment.GetEnvironmentVariable("PGBOOST_API") ?? "", UriKind.Absolute, out api)
             || !string.Equals(u.Host, api.Host, StringComparison.OrdinalIgnoreCase)) return false;
-        Open(u.AbsoluteUri);
+        Online.Show(u.AbsoluteUri);
         return true;
     }
 

@@ -140,7 +140,7 @@ static class Server
 
     public static void Start(string uiRoot)
     {
-        root = Path.GetFullPath(uiRoot).TrimEnd('\\') + "\\";
+        root = Path.GetFullPath(uiRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var bytes = new byte[24];
         using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes);
         // 24 random bytes give a 48-character lowercase hex token.
@@ -434,7 +434,7 @@ static class Server
     {
         if (path == "/") path = "/index.html";
         // GetFullPath resolves ".." segments before the prefix test below.
-        var full = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(path).TrimStart('/').Replace('/', '\\')));
+        var full = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(path).TrimStart('/').Replace('/', Path.DirectorySeparatorChar)));
         string type;
         // Only files under root whose extension is listed in Mime are served; everything else is
         // 404.

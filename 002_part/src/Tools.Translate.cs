@@ -87,7 +87,7 @@ internal static class Translator
     public static void Start()
     {
         win = new HotWin();
-        win.CreateHandle(new CreateParams());
+        win.CreateHandle(new CreateParams { Caption = "" });   // Mono's X11 windows need a caption, even an empty one
         box = new TransBox();
         frame = new FrameBox();
         sheet = new SheetBox();
@@ -186,6 +186,7 @@ internal static class Translator
         r["used"] = used;
         r["calls"] = calls;
         r["auto"] = auto;
+        r["dev"] = Engine.Dev;
         r["shown"] = lastShown;
         r["fromMemory"] = fromMemory;
         var game = GameMode.ActiveName ?? "";

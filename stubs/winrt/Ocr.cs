@@ -44,7 +44,7 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 {
     public static class WindowsRuntimeBufferExtensions
     {
-        public static Windows.Storage.Streams.IBuffer AsBuffer(this byte[] source) => new Windows.Storage.Streams.ArrayBuffer(source);
+        public static global::Windows.Storage.Streams.IBuffer AsBuffer(this byte[] source) => new global::Windows.Storage.Streams.ArrayBuffer(source);
     }
 }
 
@@ -52,8 +52,8 @@ namespace System
 {
     public static class WindowsRuntimeSystemExtensions
     {
-        public static Task<TResult> AsTask<TResult>(this Windows.Foundation.IAsyncOperation<TResult> source)
-            => ((Windows.Foundation.AsyncOperation<TResult>)source).Task;
+        public static Task<TResult> AsTask<TResult>(this global::Windows.Foundation.IAsyncOperation<TResult> source)
+            => ((global::Windows.Foundation.AsyncOperation<TResult>)source).Task;
     }
 }
 
