@@ -13,6 +13,7 @@ using System.Web.Script.Serialization;
 public sealed class App : IDisposable
 {
     public static readonly string Root = FindRoot();
+    public static readonly string Exe = Path.Combine(Root, "002_part", "bin", "Release", "net48", "PiGamerBoost.exe");
     public readonly string Home, Url, Token;
     readonly Process proc;
     public readonly StringBuilder Output = new StringBuilder();
@@ -37,8 +38,7 @@ public sealed class App : IDisposable
         psi.EnvironmentVariables["HOME"] = Home;
         psi.EnvironmentVariables.Remove("XDG_DATA_HOME");
         psi.EnvironmentVariables["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
-        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PiGamerBoost.exe");
-        psi.EnvironmentVariables["PGBOOST_EXE"] = File.Exists(exe) ? exe : Path.Combine(Root, "002_part", "bin", "Release", "net48", "PiGamerBoost.exe");
+        psi.EnvironmentVariables["PGBOOST_EXE"] = Exe;
         if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
         proc = Process.Start(psi);
         proc.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };

@@ -185,8 +185,7 @@ public class GameTests
     public void SessionPercentilesDipsAndMinute()
     {
         var data = Path.Combine(Path.GetTempPath(), "pgb-data-" + Guid.NewGuid().ToString("N").Substring(0, 6));
-        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PiGamerBoost.exe");
-        var asm = Assembly.LoadFrom(File.Exists(exe) ? exe : Path.Combine(App.Root, "002_part/bin/Release/net48/PiGamerBoost.exe"));
+        var asm = Assembly.LoadFrom(App.Exe);
         var all = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         Environment.SetEnvironmentVariable("PGBOOST_TEST_GAME_DIR", data); // the game counts as in front

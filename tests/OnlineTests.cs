@@ -41,7 +41,7 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
             Directory.CreateDirectory(Path.Combine(Root, "hk"));
             EpicItem = Path.Combine(epic, Path.GetFileName(Root) + ".item");
             File.WriteAllText(EpicItem, "{\"DisplayName\": \"Hollow Knight\", \"AppName\": \"HollowTest\", \"InstallSize\": 9000000000, \"InstallLocation\": \"" + Path.Combine(Root, "hk") + "\"}");
-            File.Copy(Exe, Path.Combine(Root, "upd.exe"));
+            File.Copy(App.Exe, Path.Combine(Root, "upd.exe"));
             service = new Stub("service.py", new Dictionary<string, string> {
                 { "PGBOOST_STUB_ARABIC", Path.Combine(Root, "arabic") }, { "PGBOOST_STUB_CAP", "8" }, { "PGBOOST_STUB_TICKET_SECONDS", "3" },
                 { "PGBOOST_STUB_UPDATE", Path.Combine(Root, "upd.exe") }, { "PGBOOST_STUB_UPDATE_SHA", new string('0', 64) } });
@@ -88,7 +88,6 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
     App app { get { return box.App; } }
     public OnlineTests(Box b) { box = b; }
 
-    static string Exe { get { return Path.Combine(App.Root, "002_part", "bin", "Release", "net48", "PiGamerBoost.exe"); } }
 
     static void Until(Func<bool> ok, int seconds)
     {
@@ -314,7 +313,7 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
     {
         // A copy of the built program's folder, so the update replaces that copy.
         var dir = Path.Combine(Path.GetTempPath(), "pgb-upd-" + Guid.NewGuid().ToString("N").Substring(0, 6));
-        var built = Path.GetDirectoryName(Exe);
+        var built = Path.GetDirectoryName(App.Exe);
         foreach (var f in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(dir + f.Substring(built.Length)));
@@ -323,7 +322,7 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
         var exe = Path.Combine(dir, "PiGamerBoost.exe");
         // The update: the same program with bytes after its end, so the file on disk tells them apart.
         var served = Path.Combine(dir, "new.exe");
-        File.WriteAllBytes(served, File.ReadAllBytes(Exe).Concat(Encoding.ASCII.GetBytes("update")).ToArray());
+        File.WriteAllBytes(served, File.ReadAllBytes(App.Exe).Concat(Encoding.ASCII.GetBytes("update")).ToArray());
         try
         {
             using (var service = new Stub("service.py", new Dictionary<string, string> { { "PGBOOST_STUB_UPDATE", served } }))

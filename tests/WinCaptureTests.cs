@@ -9,9 +9,7 @@ public class WinCaptureTests
 {
     static string Exe()
     {
-        var d = AppDomain.CurrentDomain.BaseDirectory;
-        while (d != null && !Directory.Exists(Path.Combine(d, "001_part"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
-        Assert.NotNull(d);
+        var d = App.Root;
         // The build of the test project's configuration, else whichever was built last.
         var found = new[] { "Release", "Debug" }.Select(c => Path.Combine(d, "001_part", "bin", c, "net48", "WinCapture.exe"))
                                                .Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).ToList();

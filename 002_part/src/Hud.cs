@@ -33,17 +33,14 @@ static class Hud
     }
 }
 
-class HudForm : Form
+// On top, no border, no focus (QuietForm), and no clicks either.
+class HudForm : QuietForm
 {
     readonly List<int> line = new List<int>();
     double temp = -1;
 
     public HudForm()
     {
-        FormBorderStyle = FormBorderStyle.None;
-        ShowInTaskbar = false;
-        TopMost = true;
-        StartPosition = FormStartPosition.Manual;
         Size = new Size(132, 52);
         BackColor = Color.FromArgb(14, 16, 22);
         ForeColor = Color.FromArgb(0, 229, 255);
@@ -51,11 +48,10 @@ class HudForm : Form
         DoubleBuffered = true;
     }
 
-    // No focus and no clicks: WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TRANSPARENT | WS_EX_LAYERED.
-    protected override bool ShowWithoutActivation { get { return true; } }
+    // Clicks go through to the game: WS_EX_TRANSPARENT | WS_EX_LAYERED.
     protected override CreateParams CreateParams
     {
-        get { var p = base.CreateParams; p.ExStyle |= 0x08000000 | 0x80 | 0x20 | 0x80000; return p; }
+        get { var p = base.CreateParams; p.ExStyle |= 0x20 | 0x80000; return p; }
     }
 
     /// <summary>overlayPos 0..3 = top right, top left, bottom right, bottom left.</summary>

@@ -83,7 +83,7 @@ static class Program
     {
         Uri u, api;
         if (!Uri.TryCreate(url, UriKind.Absolute, out u) || u.Scheme != "https"
-            || !Uri.TryCreate(Environment.GetEnvironmentVariable("PGBOOST_API") ?? "", UriKind.Absolute, out api)
+            || !Uri.TryCreate(Online.Api, UriKind.Absolute, out api)
             || !string.Equals(u.Host, api.Host, StringComparison.OrdinalIgnoreCase)) return false;
         Online.Show(u.AbsoluteUri);
         return true;
