@@ -44,15 +44,21 @@ public sealed class App : IDisposable
         proc.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
         proc.ErrorDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
         proc.BeginOutputReadLine(); proc.BeginErrorReadLine();
-        for (var i = 0; i < 600 && Url == null; i++)
+        try
         {
-            if (File.Exists(opened)) Url = File.ReadAllText(opened).Trim();
-            else if (proc.HasExited) break;
-            else Thread.Sleep(100);
+            // The opener's file may exist before the whole address is in it.
+            for (var i = 0; i < 600 && Url == null; i++)
+            {
+                var line = File.Exists(opened) ? File.ReadAllText(opened).Split('\n')[0].Trim() : "";
+                if (line.Contains("/?t=")) Url = line;
+                else if (proc.HasExited) break;
+                else Thread.Sleep(100);
+            }
+            if (Url == null) throw new Exception("the program did not hand its address to the opener:\n" + Output);
+            Token = Url.Substring(Url.IndexOf("?t=") + 3);
+            Url = Url.Substring(0, Url.IndexOf("/?t="));
         }
-        if (Url == null) { Dispose(); throw new Exception("the program did not hand its address to the opener:\n" + Output); }
-        Token = Url.Substring(Url.IndexOf("?t=") + 3);
-        Url = Url.Substring(0, Url.IndexOf("/?t="));
+        catch { Dispose(); throw; }
     }
 
     public int Call(string method, string path, string body, out string answer, Dictionary<string, string> headers = null)

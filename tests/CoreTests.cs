@@ -131,8 +131,18 @@ public class CoreTests : IClassFixture<CoreTests.Box>
         Assert.False((bool)app.Post("/api/settings", new { startWithWindows = false })["startWithWindows"]);
         Assert.False(Any((object)app.Get("/api/startup"), x => ((string)x["command"]).EndsWith("--tray")));
 
-        // No schtasks here, so the admin task can't be made and always-admin stays off.
-        Assert.False((bool)app.Post("/api/settings", new { alwaysAdmin = true })["alwaysAdmin"]);
+        // Always-admin moves start-with-Windows onto the admin task (schtasks' stand-in keeps it) and back.
+        var tasks = Path.Combine(app.Home, ".schtasks.json");
+        app.Post("/api/settings", new { startWithWindows = true });
+        var on = app.Post("/api/settings", new { alwaysAdmin = true });
+        Assert.True((bool)on["alwaysAdmin"] && (bool)on["startWithWindows"]);
+        Assert.Contains("\"schedule\": \"ONLOGON\"", File.ReadAllText(tasks));
+        Assert.False(Any((object)app.Get("/api/startup"), x => ((string)x["command"]).EndsWith("--tray")));
+        var off = app.Post("/api/settings", new { alwaysAdmin = false });
+        Assert.True(!(bool)off["alwaysAdmin"] && (bool)off["startWithWindows"]);
+        Assert.Equal("{}", File.ReadAllText(tasks));
+        Assert.True(Any((object)app.Get("/api/startup"), x => ((string)x["command"]).EndsWith("PiGamerBoost.exe\" --tray")));
+        app.Post("/api/settings", new { startWithWindows = false });
     }
 
     [Fact]
@@ -178,7 +188,8 @@ public class CoreTests : IClassFixture<CoreTests.Box>
         Assert.NotNull(Find(h, "id", "ram"));
         Assert.NotNull(Find(h, "id", "startup"));
         Assert.False((bool)app.Post("/api/link", new { key = "evil" })["ok"]);
-        app.Post("/api/link", new { key = "amd" });   // answers; Mono's shell start can't open it here
+        Assert.True((bool)app.Post("/api/link", new { key = "amd" })["ok"]);
+        Opened("https://www.amd.com/en/support/download/drivers.html");
     }
 
     [Fact]
@@ -193,6 +204,8 @@ public class CoreTests : IClassFixture<CoreTests.Box>
         Assert.Equal(Box.Cover, cover);
         Assert.Equal(404, Status("/cover?t=" + app.Token + "&id=steam:1145360"));
 
+        Assert.True((bool)app.Post("/api/launch", new { id = "steam:400" })["ok"]);
+        Opened("steam://rungameid/400");
         Assert.False((bool)app.Post("/api/launch", new { id = "test:game" })["ok"]);   // nothing to launch it with
         Assert.False((bool)app.Post("/api/launch", new { id = "steam:999" })["ok"]);
 
@@ -222,12 +235,21 @@ public class CoreTests : IClassFixture<CoreTests.Box>
         Assert.StartsWith("share-", Path.GetFileName((string)app.Post("/api/share?x=1", Convert.ToBase64String(png))["file"]));
         Assert.False((bool)app.Post("/api/share?x=1", "not base64!")["ok"]);
         Assert.True((bool)app.Post("/api/share/show", new { file })["ok"]);
+        Opened(Path.GetDirectoryName(file));
 
         Assert.True((bool)app.Post("/api/notify/test")["ok"]);
         Assert.True((bool)app.Post("/api/overlay/preview")["ok"]);
     }
 
     int Status(string path) { return app.Call("GET", path, null, out _); }
+
+    /// <summary>Waits until the desktop's opener has been handed this address.</summary>
+    void Opened(string address)
+    {
+        var f = Path.Combine(app.Home, "opened.txt");
+        for (var i = 0; i < 50 && !File.ReadAllLines(f).Contains(address); i++) Thread.Sleep(100);
+        Assert.Contains(address, File.ReadAllLines(f));
+    }
 
     /// <summary>One raw request, so the Host header can be anything.</summary>
     string Raw(string host, string path, string token)

@@ -71,11 +71,13 @@ public class GameTests
                 Assert.Equal(1, tune["priority"]);
                 Assert.Equal(1, tune["apps"]);
                 Assert.True(tune["gpu"]);
+                Assert.True(tune["plan"]);
                 Assert.Equal(s["id"], app.Get("/api/stats")["latest"]);
                 Assert.Contains(((object[])app.Get("/api/log")).Cast<dynamic>(), e => e["action"] == "game" && e["boost"] == true);
                 Assert.Equal(ProcessPriorityClass.Normal, Process.GetProcessById(calm.Id).PriorityClass);
                 Assert.Contains("GpuPreference=1;", GpuValues(app));
                 Assert.DoesNotContain("GpuPreference=2;", GpuValues(app));
+                Assert.Equal("381b4222-f694-41f0-9685-ff5bb260df2e", File.ReadAllText(Path.Combine(app.Home, ".powercfg")).Trim());   // Balanced
             }
             finally { calm.Kill(); try { game.Kill(); } catch { } Directory.Delete(dir, true); }
         }
@@ -121,7 +123,7 @@ public class GameTests
     }
 
     // Match prep calms a running background app and undo puts it back; fps, usage, netuse, DNS
-    // and the network check answer here (no ETW, no card, the DNS stand-in).
+    // and the network check answer here (no ETW, the DNS and data-centre stand-ins).
     [Fact]
     public void MatchFpsUsageDnsNetwork()
     {
@@ -166,15 +168,13 @@ public class GameTests
             Assert.Equal(16, bad["totalMb"]);
 
             var dns = app.Get("/api/dns");
-            Assert.Equal("", dns["card"]);
             Assert.All((object[])dns["items"], i => Assert.True(((dynamic)i)["ms"] > 0));
             Assert.Equal("unknown", app.Post("/api/dns", new { id = "nope" })["why"]);
             Assert.Equal("nothing", app.Post("/api/dns", new { undo = true })["why"]);
 
             var deep = app.Get("/api/netdeep");
             Assert.Equal(0, deep["world"]["lost"]);
-            Assert.False(deep.ContainsKey("home"));
-            Assert.All((object[])deep["centres"], c => Assert.Equal(-1, ((dynamic)c)["ms"]));
+            Assert.All((object[])deep["centres"], c => Assert.True(((dynamic)c)["ms"] >= 0));
         }
     }
 

@@ -43,7 +43,7 @@ static class Dns
 		try
 		{
 			using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
-			{ s.Connect(Engine.Net("1.1.1.1"), 53); local = ((IPEndPoint)s.LocalEndPoint).Address; }
+			{ s.Connect("1.1.1.1", 53); local = ((IPEndPoint)s.LocalEndPoint).Address; }
 			foreach (var n in NetworkInterface.GetAllNetworkInterfaces())
 			{
 				if (n.OperationalStatus != OperationalStatus.Up || n.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;

@@ -59,10 +59,9 @@ internal static class Games
     {
         GameInfo g = Find(id);
         if (g == null) return false;
-        // An entry without a LaunchUri, such as the test entry, makes Process.Start throw, so this
+        // An entry without a LaunchUri, such as the test entry, has nothing to open, so this
         // returns false.
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(g.LaunchUri) { UseShellExecute = true }); return true; }
-        catch { return false; }
+        return g.LaunchUri != null && Online.Show(g.LaunchUri);
     }
 
     private static string Val(string text, string key)

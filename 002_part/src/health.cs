@@ -283,7 +283,6 @@ internal static class Health
         string uri;
         // A null or unknown key returns false without starting anything.
         if (key == null || !Links.TryGetValue(key, out uri)) return false;
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri) { UseShellExecute = true }); return true; }
-        catch { return false; }
+        return Online.Show(uri);
     }
 }
