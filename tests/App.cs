@@ -15,6 +15,7 @@ public sealed class App : IDisposable
     public static readonly string Root = FindRoot();
     public static readonly string Exe = Path.Combine(Root, "002_part", "bin", "Release", "net48", "PiGamerBoost.exe");
     public readonly string Home, Url, Token;
+    readonly string opened;   // what the opener (xdg-open) was handed, a line each
     readonly Process proc;
     public readonly StringBuilder Output = new StringBuilder();
 
@@ -30,7 +31,7 @@ public sealed class App : IDisposable
         Home = Path.Combine(Path.GetTempPath(), "pgb-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         var bin = Path.Combine(Home, "bin");
         Directory.CreateDirectory(bin);
-        var opened = Path.Combine(Home, "opened.txt");
+        opened = Path.Combine(Home, "opened.txt");
         File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + opened + "'\n");
         Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
         var psi = new ProcessStartInfo("setsid", "bash " + Path.Combine(Root, "stubs", "start") + " " + args)
@@ -49,7 +50,7 @@ public sealed class App : IDisposable
             // The opener's file may exist before the whole address is in it.
             for (var i = 0; i < 600 && Url == null; i++)
             {
-                var line = File.Exists(opened) ? File.ReadAllText(opened).Split('\n')[0].Trim() : "";
+                var line = Opened().Split('\n')[0].Trim();
                 if (line.Contains("/?t=")) Url = line;
                 else if (proc.HasExited) break;
                 else Thread.Sleep(100);
@@ -60,6 +61,9 @@ public sealed class App : IDisposable
         }
         catch { Dispose(); throw; }
     }
+
+    /// <summary>Every address handed to the opener so far.</summary>
+    public string Opened() { return File.Exists(opened) ? File.ReadAllText(opened) : ""; }
 
     public int Call(string method, string path, string body, out string answer, Dictionary<string, string> headers = null)
     {

@@ -246,9 +246,8 @@ public class CoreTests : IClassFixture<CoreTests.Box>
     /// <summary>Waits until the desktop's opener has been handed this address.</summary>
     void Opened(string address)
     {
-        var f = Path.Combine(app.Home, "opened.txt");
-        for (var i = 0; i < 50 && !File.ReadAllLines(f).Contains(address); i++) Thread.Sleep(100);
-        Assert.Contains(address, File.ReadAllLines(f));
+        for (var i = 0; i < 50 && !app.Opened().Split('\n').Contains(address); i++) Thread.Sleep(100);
+        Assert.Contains(address, app.Opened().Split('\n'));
     }
 
     /// <summary>One raw request, so the Host header can be anything.</summary>

@@ -95,8 +95,6 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
         Assert.True(ok());
     }
 
-    static string Opened(App a) { var f = Path.Combine(a.Home, "opened.txt"); return File.Exists(f) ? File.ReadAllText(f) : ""; }
-
     // The button on the stand-in's page: a form posting the code back.
     static void Approve(string url)
     {
@@ -131,7 +129,7 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
         var pending = app.Post("/api/account/start");
         Assert.False(pending["linked"]);
         string url = pending["url"];
-        Until(() => Opened(app).Contains(url), 5);               // the page went to the browser
+        Until(() => app.Opened().Contains(url), 5);               // the page went to the browser
         Approve(url);
         Until(() => app.Get("/api/account")["linked"], 10);
         var st = app.Get("/api/account?fresh=1");
@@ -266,7 +264,7 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
         Assert.NotEmpty(products);
         var url = (string)((Dictionary<string, object>)products[0])["url"];
         Assert.True(app.Post("/api/open", new { url })["ok"]);
-        Until(() => Opened(app).Contains(url), 5);
+        Until(() => app.Opened().Contains(url), 5);
         Assert.False(app.Post("/api/open", new { url = url + "x" })["ok"]);
         Assert.True(app.Post("/api/shop", new { url = "https://127.0.0.1/shop/any" })["ok"]);
         Assert.False(app.Post("/api/shop", new { url = "https://example.com/shop/any" })["ok"]);
@@ -334,7 +332,7 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
                 Assert.Equal("started", a.Post("/api/update/apply")["result"]);
                 Until(() => File.ReadAllBytes(exe).SequenceEqual(File.ReadAllBytes(served)), 10);
                 // The new program hands its own dashboard to the browser.
-                Until(() => Opened(a).Trim().Split('\n').Length == 2, 20);
+                Until(() => a.Opened().Trim().Split('\n').Length == 2, 20);
             }
         }
         finally { try { Directory.Delete(dir, true); } catch { } }
