@@ -180,7 +180,8 @@ public class GameTests
 
     // Sessions' rules on frame data, which ETW gives only on Windows: the program's own classes,
     // fed frames for a stand-in game pid. Percentiles by index, a dip against the steady rate named
-    // by its cause (heat here) with a quiet spell after it, and under 60 front seconds nothing kept.
+    // by its cause (heat here) with a quiet spell after it, under 60 front seconds nothing kept, and an
+    // unreadable history not written over.
     [Fact]
     public void SessionPercentilesDipsAndMinute()
     {
@@ -230,7 +231,15 @@ public class GameTests
             call("Begin", new object[] { "G", "test:g", true });
             for (int i = 0; i < 59; i++) second(60, 60);
             Assert.Null(call("End", new object[0]));
-            Assert.Single((System.Collections.IList)call("All", new object[0]));
+            Assert.Single((System.Collections.IList)call("All", new object[] { false }));
+
+            // A history that can't be read is left as it is, and the summary still comes back.
+            var file = Path.Combine(data, "PiGamerBoost", "sessions.json");
+            File.WriteAllText(file, "[{\"id\":\"1\",\"game\":\"Ol");
+            call("Begin", new object[] { "G", "test:g", true });
+            for (int i = 0; i < 60; i++) second(60, 60);
+            Assert.NotNull(call("End", new object[0]));
+            Assert.Equal("[{\"id\":\"1\",\"game\":\"Ol", File.ReadAllText(file));
         }
         finally
         {

@@ -344,9 +344,11 @@ static class Sessions
                 o["dips"] = s.Dips;
             }
 
-            // The newest session goes first and only 300 are kept. A failed write still returns
-            // the summary.
-            var all = All();
+            // The newest session goes first and only 300 are kept. A history that can't be read
+            // is left as it is, and that or a failed write still returns the summary.
+            List<Dictionary<string, object>> all;
+            try { all = All(true); }
+            catch { return o; }
             all.Insert(0, o);
             if (all.Count > 300) all.RemoveRange(300, all.Count - 300);
             try
@@ -358,7 +360,8 @@ static class Sessions
         }
     }
 
-    public static List<Dictionary<string, object>> All()
+    // `strict` passes a failed read on instead of answering an empty list.
+    public static List<Dictionary<string, object>> All(bool strict = false)
     {
         lock (gate)
         {
@@ -372,7 +375,7 @@ static class Sessions
                     return r ?? new List<Dictionary<string, object>>();
                 }
             }
-            catch { }
+            catch { if (strict) throw; }
             return new List<Dictionary<string, object>>();
         }
     }

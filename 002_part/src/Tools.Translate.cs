@@ -74,9 +74,11 @@ internal static class Translator
         all["chats"] = chatMap;
         lock (names)
         {
-            // Only the outer map is copied under the lock, because `Learn` adds to it from pool
-            // threads while the serializer walks it.
-            all["names"] = new Dictionary<string, Dictionary<string, string>>(names);
+            // Each game's names are copied under the lock, because `Learn` adds to them from pool
+            // threads while the serializer walks the copy.
+            var copy = new Dictionary<string, Dictionary<string, string>>();
+            foreach (var kv in names) copy[kv.Key] = new Dictionary<string, string>(kv.Value);
+            all["names"] = copy;
         }
         // A failed write is ignored, and the spots stay in memory for this run only.
         try { File.WriteAllText(FilePath, new JavaScriptSerializer().Serialize(all)); }
@@ -339,13 +341,13 @@ internal static class Translator
             try
             {
                 // `calls` counts every attempt, while `used` counts only answers that came back.
-                calls++;
+                Interlocked.Increment(ref calls);
                 if (Engine.Dev && Environment.GetEnvironmentVariable("PGBOOST_TRANSLATE_FAKE") == "1")
                     english = "test reply, " + arabic.Length + " letters";
                 else
                 {
                     english = Account.Fast(arabic, "reply", "", new string[0][], new Dictionary<string, string>(), null);
-                    if (english != null) used++;
+                    if (english != null) Interlocked.Increment(ref used);
                 }
             }
             catch { }
@@ -470,7 +472,7 @@ internal static class Translator
             }
             if (part.Count == 0) break;
             var numbered = joined.ToString();
-            calls++;
+            Interlocked.Increment(ref calls);
             // Each line of the answer is clear as soon as it comes, the rest keeps coming in.
             Action<string> each = null;
             if (progress != null)
@@ -520,7 +522,7 @@ internal static class Translator
                     }
                     text = Convert.ToString(answer);
                 }
-                used++;
+                Interlocked.Increment(ref used);
             }
             var backed = text.Replace("\r", "").Trim().Split('\n');
             // A broken answer is not laid over the wrong sentences.
@@ -1007,7 +1009,8 @@ internal static class Translator
                 {
                     r = Words(seen, new Dictionary<string, object>(), delegate(string words)
                     {
-                        long tick = Environment.TickCount;
+                        // Read as unsigned, since TickCount turns negative after about 25 days.
+                        long tick = (uint)Environment.TickCount;
                         // Partial text is shown at most every 90 ms, and only while continuous
                         // mode is still on.
                         if (tick - drawn < 90) return;
@@ -1125,7 +1128,7 @@ internal static class Translator
                 string hit;
                 if (byText.TryGetValue(MemKey(seen), out hit))
                 {
-                    fromMemory++;
+                    Interlocked.Increment(ref fromMemory);
                     r["text"] = hit; r["road"] = "memory";
                     // Nested inside the memory lock. The lock order here is memory, then cache,
                     // then the recent and names locks taken in `Learn`, and any new nesting must
@@ -1136,7 +1139,7 @@ internal static class Translator
                 }
             }
         }
-        calls++;
+        Interlocked.Increment(ref calls);
         string text2;
         // The whole flow, with the sentence already there, needs no website at all.
         if (Engine.Dev && Environment.GetEnvironmentVariable("PGBOOST_TRANSLATE_FAKE") == "1")
@@ -1166,7 +1169,7 @@ internal static class Translator
             }
             // `firstMs` stays -1 when no partial text arrived.
             r["firstMs"] = first; r["ms"] = clock.ElapsedMilliseconds;
-            used++;
+            Interlocked.Increment(ref used);
         }
         lock (cache)
         {

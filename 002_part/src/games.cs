@@ -99,7 +99,10 @@ internal static class Games
             if (!Directory.Exists(apps)) continue;
             foreach (string acf in Directory.GetFiles(apps, "appmanifest_*.acf"))
             {
-                string text = File.ReadAllText(acf);
+                // A manifest that can't be read right now is skipped, and the scan goes on.
+                string text;
+                try { text = File.ReadAllText(acf); }
+                catch { continue; }
                 string id = Val(text, "appid");
                 string name = Val(text, "name");
                 if (id.Length == 0 || name.Length == 0) continue;
@@ -189,7 +192,9 @@ internal static class Games
         System.Web.Script.Serialization.JavaScriptSerializer js = new System.Web.Script.Serialization.JavaScriptSerializer();
         foreach (string item in Directory.GetFiles(dir, "*.item"))
         {
-            Dictionary<string, object> d = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(item));
+            Dictionary<string, object> d;
+            try { d = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(item)); }
+            catch { continue; }
             object name, app, size, loc;
             if (!d.TryGetValue("DisplayName", out name) || !d.TryGetValue("AppName", out app)) continue;
             string appName = Convert.ToString(app);
