@@ -6,6 +6,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
+using Xunit;
 
 // Runs the main program the way a person does (stubs/start: mono under Xvfb, the stand-ins beside it)
 // with its own HOME, and talks to its dashboard routes. The address comes from the opener, as the
@@ -60,6 +61,13 @@ public sealed class App : IDisposable
             Url = Url.Substring(0, Url.IndexOf("/?t="));
         }
         catch { Dispose(); throw; }
+    }
+
+    /// <summary>Asks again every 250 ms until done holds, for at most seconds, then asserts it.</summary>
+    public static void Until(Func<bool> done, int seconds)
+    {
+        for (var i = 0; i < seconds * 4 && !done(); i++) Thread.Sleep(250);
+        Assert.True(done());
     }
 
     /// <summary>Every address handed to the opener so far.</summary>

@@ -22,12 +22,6 @@ public class GameTests
         return Process.Start(new ProcessStartInfo(exe, seconds.ToString()) { UseShellExecute = false, WorkingDirectory = dir });
     }
 
-    static void Until(Func<bool> done, int seconds)
-    {
-        for (var i = 0; i < seconds * 4 && !done(); i++) Thread.Sleep(250);
-        Assert.True(done());
-    }
-
     static string GpuValues(App app)
     {
         var f = Path.Combine(app.Home, ".mono/registry/CurrentUser/software/microsoft/directx/usergpupreferences/values.xml");
@@ -50,7 +44,7 @@ public class GameTests
             var game = Run(dir, "game", 68);
             try
             {
-                Until(() => app.Get("/api/stats")["game"] == "Test Game", 10);
+                App.Until(() => app.Get("/api/stats")["game"] == "Test Game", 10);
                 Thread.Sleep(3000);
                 var live = app.Get("/api/stats")["session"];
                 Assert.Equal("test:game", live["gameId"]);
@@ -60,7 +54,7 @@ public class GameTests
                 Assert.Equal(ProcessPriorityClass.BelowNormal, Process.GetProcessById(calm.Id).PriorityClass);
                 Assert.Contains("GpuPreference=2;", GpuValues(app));
 
-                Until(() => app.Get("/api/stats")["game"] == null, 85);
+                App.Until(() => app.Get("/api/stats")["game"] == null, 85);
                 var s = app.Get("/api/sessions")["items"][0];
                 Assert.Equal("Test Game", s["game"]);
                 Assert.Equal(1, s["minutes"]);
@@ -99,10 +93,10 @@ public class GameTests
                     var n = ((object[])app.Get("/api/log")).Length;
                     using (var g = Run(dir, "game", 3))
                     {
-                        Until(() => ((object[])app.Get("/api/log")).Length > n, 10);
+                        App.Until(() => ((object[])app.Get("/api/log")).Length > n, 10);
                         g.WaitForExit();
                     }
-                    Until(() => app.Get("/api/stats")["game"] == null, 5);
+                    App.Until(() => app.Get("/api/stats")["game"] == null, 5);
                     boosts.Add(app.Get("/api/log")[0]["boost"]);
                 };
                 app.Post("/api/settings", new { skipNext = true });

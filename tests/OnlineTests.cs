@@ -78,7 +78,7 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             proc = System.Diagnostics.Process.Start(psi);
             Url = "http://127.0.0.1:" + port;
-            Until(() => { try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return true; } catch { return false; } }, 10);
+            App.Until(() => { try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return true; } catch { return false; } }, 10);
         }
 
         public void Dispose() { try { proc.Kill(); proc.WaitForExit(2000); } catch { } }
@@ -88,12 +88,6 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
     App app { get { return box.App; } }
     public OnlineTests(Box b) { box = b; }
 
-
-    static void Until(Func<bool> ok, int seconds)
-    {
-        for (var i = 0; i < seconds * 10 && !ok(); i++) Thread.Sleep(100);
-        Assert.True(ok());
-    }
 
     // The button on the stand-in's page: a form posting the code back.
     static void Approve(string url)
@@ -111,7 +105,7 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
         app.Post("/api/account/unlink");
         string url = app.Post("/api/account/start")["url"];
         Approve(url);
-        Until(() => app.Get("/api/account")["linked"], 10);
+        App.Until(() => app.Get("/api/account")["linked"], 10);
         Ticket();
     }
 
@@ -129,9 +123,9 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
         var pending = app.Post("/api/account/start");
         Assert.False(pending["linked"]);
         string url = pending["url"];
-        Until(() => app.Opened().Contains(url), 5);               // the page went to the browser
+        App.Until(() => app.Opened().Contains(url), 5);               // the page went to the browser
         Approve(url);
-        Until(() => app.Get("/api/account")["linked"], 10);
+        App.Until(() => app.Get("/api/account")["linked"], 10);
         var st = app.Get("/api/account?fresh=1");
         Assert.StartsWith("player-", (string)st["name"]);
         Assert.Equal("free", st["plan"]);
@@ -170,7 +164,7 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
 
         Ticket();
         app.Post("/api/translate/reply", new { text = "يلا بينا نكسب الماتش" });
-        Until(() => app.Get("/api/translate")["replyNote"] != "", 10);
+        App.Until(() => app.Get("/api/translate")["replyNote"] != "", 10);
         Assert.True(Latin(app.Get("/api/translate")["replyNote"]));
 
         var whys = new List<string>();
@@ -264,7 +258,7 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
         Assert.NotEmpty(products);
         var url = (string)((Dictionary<string, object>)products[0])["url"];
         Assert.True(app.Post("/api/open", new { url })["ok"]);
-        Until(() => app.Opened().Contains(url), 5);
+        App.Until(() => app.Opened().Contains(url), 5);
         Assert.False(app.Post("/api/open", new { url = url + "x" })["ok"]);
         Assert.True(app.Post("/api/shop", new { url = "https://127.0.0.1/shop/any" })["ok"]);
         Assert.False(app.Post("/api/shop", new { url = "https://example.com/shop/any" })["ok"]);
@@ -330,9 +324,9 @@ public class OnlineTests : IClassFixture<OnlineTests.Box>
                 Assert.Equal("9.9.9", st["latest"]);
                 Assert.True(st["ready"]);
                 Assert.Equal("started", a.Post("/api/update/apply")["result"]);
-                Until(() => File.ReadAllBytes(exe).SequenceEqual(File.ReadAllBytes(served)), 10);
+                App.Until(() => File.ReadAllBytes(exe).SequenceEqual(File.ReadAllBytes(served)), 10);
                 // The new program hands its own dashboard to the browser.
-                Until(() => a.Opened().Trim().Split('\n').Length == 2, 20);
+                App.Until(() => a.Opened().Trim().Split('\n').Length == 2, 20);
             }
         }
         finally { try { Directory.Delete(dir, true); } catch { } }

@@ -134,8 +134,8 @@ public class TranslateTests : IClassFixture<TranslateTests.Dev>
         Assert.Equal("60,480,520,210", Rect(s["chatRegion"]));
         // The spot shows in the state just before the file is written, so the file is read until it has it.
         var file = Path.Combine(app.Home, ".local/share/PiGamerBoost/translate.json");
-        var saved = File.ReadAllText(file);
-        for (int i = 0; i < 50 && !saved.Contains("[60,480,520,210]"); i++) { Thread.Sleep(100); saved = File.ReadAllText(file); }
+        string saved = "";
+        App.Until(() => (saved = File.ReadAllText(file)).Contains("[60,480,520,210]"), 5);
         Assert.Contains("\"regions\":{\"\":[200,220,440,130]}", saved);
         Assert.Contains("\"chats\":{\"\":[60,480,520,210]}", saved);
     }
