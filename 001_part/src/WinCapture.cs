@@ -115,10 +115,10 @@ static class WinCapture
 
         Guid iidDxgi = new Guid("54ec77fa-1377-44e6-8c32-88fd5f44c84c");
         Check(Marshal.QueryInterface(device, ref iidDxgi, out IntPtr dxgi), "IDXGIDevice");
-        Check(CreateDirect3D11DeviceFromDXGIDevice(dxgi, out IntPtr spuD3d), "CreateDirect3D11DeviceFromDXGIDevice");
+        Check(CreateDirect3D11DeviceFromDXGIDevice(dxgi, out IntPtr inspectable), "CreateDirect3D11DeviceFromDXGIDevice");
         Marshal.Release(dxgi);
-        var d3dDevice = (IDirect3DDevice)Marshal.GetObjectForIUnknown(spuD3d);
-        Marshal.Release(spuD3d);
+        var d3dDevice = (IDirect3DDevice)Marshal.GetObjectForIUnknown(inspectable);
+        Marshal.Release(inspectable);
 
         var interop = (IGraphicsCaptureItemInterop)WindowsRuntimeMarshal.GetActivationFactory(typeof(GraphicsCaptureItem));
         Guid itemGuid = new Guid("79C3F95B-31F7-4EC2-A464-632EF5D30760");
