@@ -210,7 +210,7 @@ static class Dns
 		// The gate keeps Set and Undo from interleaving their save-file and adapter changes.
 		lock (gate)
 		{
-		var p = (string[])null;
+		string[] p = null;
 		foreach (var x in Providers) if (x[0] == id) p = x;
 		if (p == null) return Result(false, "unknown");
 		if (!Engine.IsAdmin) return Result(false, "admin");

@@ -343,7 +343,7 @@ static class Server
             result = new Dictionary<string, object> { { "ok", ok } };
         }
         else if (method == "GET" && path == "/api/update") result = Update.State();
-        else if (method == "POST" && path == "/api/update/check") result = Update.Check() ?? (object)Update.State();
+        else if (method == "POST" && path == "/api/update/check") result = Update.Check() ?? Update.State();
         else if (method == "POST" && path == "/api/update/apply") result = new Dictionary<string, object> { { "result", Update.Apply() } };
         else if (method == "GET" && path == "/api/settings") result = Settings.All();
         else if (method == "POST" && path == "/api/settings") result = Settings.Update(json.Deserialize<Dictionary<string, object>>(body));
@@ -378,9 +378,9 @@ static class Server
         {
             var o = json.Deserialize<Dictionary<string, object>>(body);
             object id, en;
-            result = o == null ? (object)new Dictionary<string, object> { { "ok", false } }
-                : path == "/api/link" ? (object)new Dictionary<string, object> { { "ok", o.TryGetValue("key", out var k) && Health.Open(Convert.ToString(k)) } }
-                : (object)new Dictionary<string, object> { { "ok", o.TryGetValue("id", out id) && o.TryGetValue("enabled", out en) && en is bool && Startup.Set(Convert.ToString(id), (bool)en) } };
+            result = o == null ? new Dictionary<string, object> { { "ok", false } }
+                : path == "/api/link" ? new Dictionary<string, object> { { "ok", o.TryGetValue("key", out var k) && Health.Open(Convert.ToString(k)) } }
+                : new Dictionary<string, object> { { "ok", o.TryGetValue("id", out id) && o.TryGetValue("enabled", out en) && en is bool && Startup.Set(Convert.ToString(id), (bool)en) } };
         }
         else if (method == "GET" && path == "/api/store") result = Store.Products();
         else if (method == "POST" && path == "/api/open")
