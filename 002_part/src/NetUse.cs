@@ -73,7 +73,7 @@ static class NetUse {
             int size = 0;
             // The first call, with no buffer, only learns the size. The extra 4096 bytes cover
             // rows added before the second call. A family whose size or read fails is skipped.
-            int probe = GetExtendedTcpTable(IntPtr.Zero, ref size, false, family, 5, 0);
+            GetExtendedTcpTable(IntPtr.Zero, ref size, false, family, 5, 0);
             if (size <= 0) continue;
             IntPtr tbl = Marshal.AllocHGlobal(size + 4096);
             try {
@@ -175,12 +175,12 @@ static class NetUse {
                 r["up"] = Math.Round(up / 1048576.0, 2);
 
                 // Exact per-app network bytes from the traffic service when it's there.
-                var pumped = Traffic.Live();
-                r["exact"] = pumped != null;
+                var exact = Traffic.Live();
+                r["exact"] = exact != null;
                 // The early return must still refresh the baseline and stamp shown. Without the
                 // stamp, Stop would refuse these rows.
-                if (pumped != null) {
-                    foreach (var it in pumped) {
+                if (exact != null) {
+                    foreach (var it in exact) {
                         string pe = Convert.ToString(it["exe"]);
                         it["conns"] = 0;
                         it["canStop"] = !keep.Contains(pe);
@@ -205,19 +205,19 @@ static class NetUse {
                 var owner = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 double other = 0;
                 foreach (var c in conns) {
-                    Proc now2;
-                    if (!procs.TryGetValue(c.Key, out now2)) continue;
+                    Proc current;
+                    if (!procs.TryGetValue(c.Key, out current)) continue;
                     Proc old;
                     // A PID missing from the previous sample, or whose name changed there because
                     // the PID was reused, gets no rate.
-                    if (!prev.TryGetValue(c.Key, out old) || old.Name != now2.Name) continue;
-                    double ob = Math.Max(0, now2.Other - old.Other) / dt;
+                    if (!prev.TryGetValue(c.Key, out old) || old.Name != current.Name) continue;
+                    double ob = Math.Max(0, current.Other - old.Other) / dt;
                     double cur;
-                    rate.TryGetValue(now2.Name, out cur); rate[now2.Name] = cur + ob;
-                    int n; conn.TryGetValue(now2.Name, out n); conn[now2.Name] = n + c.Value;
+                    rate.TryGetValue(current.Name, out cur); rate[current.Name] = cur + ob;
+                    int n; conn.TryGetValue(current.Name, out n); conn[current.Name] = n + c.Value;
                     // owner keeps the last PID seen for a name, and it is used only to look up a
                     // title.
-                    owner[now2.Name] = c.Key;
+                    owner[current.Name] = c.Key;
                     other += ob;
                 }
 
@@ -232,17 +232,15 @@ static class NetUse {
                     // listed rates add up to no more than the line. With a line of 200000 and
                     // other of 40000, scale = 1.
                     double scale = Math.Min(1.0, total / (other * 2));
-                    double attributed = 0;
                     foreach (string nm in names) {
-                        double mbps = rate[nm] * 2 * scale;
+                        double bytesPerSec = rate[nm] * 2 * scale;
                         // Names are sorted fastest first, so the first one under 15000 B/s ends
                         // the loop. At most five rows are added.
-                        if (mbps < 15000 || items.Count >= 5) break;
-                        attributed += mbps;
+                        if (bytesPerSec < 15000 || items.Count >= 5) break;
                         var it = new Dictionary<string, object>();
                         it["name"] = Title(owner[nm], nm);
                         it["exe"] = nm;
-                        it["mbps"] = Math.Round(mbps / 1048576.0, 2);
+                        it["mbps"] = Math.Round(bytesPerSec / 1048576.0, 2);
                         it["conns"] = conn[nm];
                         it["canStop"] = !keep.Contains(nm);
                         shown[nm] = now;
