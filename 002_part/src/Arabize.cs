@@ -15,7 +15,7 @@ static class Arabize
     static string Safe(string id) { return Regex.Replace(id ?? "", @"[^\w.-]", "_"); }
     static string Manifest(string id) { return Path.Combine(Engine.DataDir, "arabic", Safe(id) + ".json"); }
     static string Backups(string id) { return Path.Combine(Engine.DataDir, "arabic", Safe(id)); }
-    static string Path1(string id) { return "/arabic/" + Uri.EscapeDataString(id ?? ""); }
+    static string ServicePath(string id) { return "/arabic/" + Uri.EscapeDataString(id ?? ""); }
 
     static Dictionary<string, object> Installed(string id)
     {
@@ -38,7 +38,7 @@ static class Arabize
     public static Dictionary<string, object> State(string id)
     {
         int code;
-        var got = Online.Json<Dictionary<string, object>>("GET", Path1(id), null, null, out code) ?? new Dictionary<string, object>();
+        var got = Online.Json<Dictionary<string, object>>("GET", ServicePath(id), null, null, out code) ?? new Dictionary<string, object>();
         var g = Games.Find(id);
         var mine = Installed(id);
         object v;
@@ -69,7 +69,7 @@ static class Arabize
         var st = State(id);
         if (!(bool)st["available"]) return Result(false, "none");
         byte[] zip;
-        if (Online.Call("GET", Path1(id) + "/zip", null, null, out zip, 120000) != 200) return Result(false, "net");
+        if (Online.Call("GET", ServicePath(id) + "/zip", null, null, out zip, 120000) != 200) return Result(false, "net");
         string sha;
         using (var s = SHA256.Create()) sha = BitConverter.ToString(s.ComputeHash(zip)).Replace("-", "").ToLowerInvariant();
         if (sha != Convert.ToString(st["sha256"]).ToLowerInvariant()) return Result(false, "sha");
@@ -148,7 +148,7 @@ static class Arabize
     public static Dictionary<string, object> Community(string id)
     {
         int code;
-        var got = Online.Json<Dictionary<string, object>>("POST", Path1(id) + "/community", null, "", out code);
+        var got = Online.Json<Dictionary<string, object>>("POST", ServicePath(id) + "/community", null, "", out code);
         object v;
         return new Dictionary<string, object> { { "ok", got != null }, { "votes", got != null && got.TryGetValue("votes", out v) ? v : 0 } };
     }

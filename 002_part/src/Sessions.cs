@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ProcInfo = System.Collections.Generic.Dictionary<string, object>;
+using Dip = System.Collections.Generic.Dictionary<string, object>;
 using System.IO;
 using System.Windows.Forms;
 
@@ -38,7 +38,7 @@ static class Sessions
         public readonly List<int> Fps = new List<int>();
         public readonly List<int> Line = new List<int>();
         public readonly List<int> Heat = new List<int>();
-        public readonly List<ProcInfo> Dips = new List<ProcInfo>();
+        public readonly List<Dip> Dips = new List<Dip>();
         public int TempMax, TempN, GpuN, CpuN, RamN, PingN, PingLost, PingSpikes;
         public double TempSum, GpuSum, CpuSum, RamSum, RamMax, PingSum;
         /// <summary>
@@ -175,7 +175,7 @@ static class Sessions
                 if (dipped && s.Quiet == 0 && s.Dips.Count < 40)
                 {
                     s.Quiet = 5; // one hitch usually lasts a few seconds
-                    var d = new ProcInfo();
+                    var d = new Dip();
                     d["at"] = s.Front;
                     d["from"] = (int)Math.Round(s.Ema);
                     d["to"] = fps;
@@ -410,10 +410,10 @@ static class Sessions
         o["pingLost"] = 0; o["pingSpikes"] = 2;
         o["line"] = line; o["heat"] = heat;
         o["hitches"] = 9; o["worstMs"] = 148;
-        var dips = new List<ProcInfo>();
+        var dips = new List<Dip>();
         foreach (int at in new[] { 180, 530, 555 })
-        { var d = new ProcInfo(); d["at"] = at; d["from"] = 96; d["to"] = 41; d["ms"] = 148; d["cause"] = "cpu"; d["who"] = "chrome"; d["n"] = 23; dips.Add(d); }
-        { var d = new ProcInfo(); d["at"] = 700; d["from"] = 95; d["to"] = 52; d["ms"] = 96; d["cause"] = "game"; dips.Add(d); }
+        { var d = new Dip(); d["at"] = at; d["from"] = 96; d["to"] = 41; d["ms"] = 148; d["cause"] = "cpu"; d["who"] = "chrome"; d["n"] = 23; dips.Add(d); }
+        { var d = new Dip(); d["at"] = 700; d["from"] = 95; d["to"] = 52; d["ms"] = 96; d["cause"] = "game"; dips.Add(d); }
         o["dips"] = dips;
         return o;
     }

@@ -200,8 +200,8 @@ internal static class Health
         try
         {
             int sticks = 0;
-            using (ManagementObjectSearcher ram2 = new ManagementObjectSearcher("SELECT Capacity FROM Win32_PhysicalMemory"))
-                foreach (ManagementObject _ in ram2.Get()) sticks++;
+            using (ManagementObjectSearcher mem = new ManagementObjectSearcher("SELECT Capacity FROM Win32_PhysicalMemory"))
+                foreach (ManagementObject _ in mem.Get()) sticks++;
             // Each Win32_PhysicalMemory row counts as one stick. Zero rows adds nothing.
             if (sticks == 1)
                 list.Add(Item("sticks", "info", "الرام قطعة واحدة", "قطعتين بنفس الحجم بيشتغلوا Dual Channel، وده بيزوّد الفريمات في الألعاب اللي بتعتمد على المعالج", null, null, null));
