@@ -25,7 +25,7 @@ static class Program
         Application.EnableVisualStyles();
         // Made on this thread, so Ui's BeginInvoke always lands here.
         ui = new Control();
-        var h = ui.Handle;
+        _ = ui.Handle;
         try { File.Delete(Exe + ".old"); } catch { }   // left by an update
         if (Array.IndexOf(args, "--always-admin") >= 0) Settings.SetAlwaysAdmin(true);
         if (Settings.Bool("alwaysAdmin") && !Engine.IsAdmin)

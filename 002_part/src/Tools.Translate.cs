@@ -96,9 +96,9 @@ internal static class Translator
         reply = new ReplyBox();
         reply.Done += Reply;
         // Reading `Handle` creates each window now, on the thread that calls `Start`.
-        var h1 = box.Handle;      // the windows built before any message arrives
-        var h2 = frame.Handle;
-        var h3 = sheet.Handle;
+        _ = box.Handle;      // the windows built before any message arrives
+        _ = frame.Handle;
+        _ = sheet.Handle;
         try
         {
             if (File.Exists(FilePath))
@@ -207,7 +207,7 @@ internal static class Translator
         var where = region;
         r["region"] = where.IsEmpty ? null : new[] { where.X, where.Y, where.Width, where.Height };
         r["own"] = (!string.IsNullOrEmpty(GameMode.ActiveName) && regions.ContainsKey(GameMode.ActiveName))
-            ? (object)GameMode.ActiveName : null;
+            ? GameMode.ActiveName : null;
         return r;
     }
 
@@ -359,7 +359,7 @@ internal static class Translator
                 { if (ch >= 'a' && ch <= 'z' || ch >= 'A' && ch <= 'Z') latin = true; if (ch >= 0x600 && ch <= 0x6FF) arabicKept = true; }
                 // An answer counts only if it has Latin letters and no character from U+0600 to
                 // U+06FF. An answer still carrying Arabic is treated as no answer.
-                if (latin == false || arabicKept) english = null;
+                if (!latin || arabicKept) english = null;
             }
             replyNote = english ?? "(none)";
             Program.Ui(delegate
@@ -471,7 +471,7 @@ internal static class Translator
                 todo.RemoveAt(0);
             }
             if (part.Count == 0) break;
-            var numbered = joined.ToString();
+            var batch = joined.ToString();
             Interlocked.Increment(ref calls);
             // Each line of the answer is clear as soon as it comes, the rest keeps coming in.
             Action<string> each = null;
@@ -507,11 +507,11 @@ internal static class Translator
             {
                 // The streamed call is tried first. If it returns null, the plain request is tried
                 // without names or streaming.
-                text = Account.Fast(numbered, style, "", new string[0][], NamesFor(game, numbered), each);
+                text = Account.Fast(batch, style, "", new string[0][], NamesFor(game, batch), each);
                 if (text == null)
                 {
                     object answer; int code;
-                    var got = Account.Translate(numbered, style, "", out code);
+                    var got = Account.Translate(batch, style, "", out code);
                     if (got == null || !got.TryGetValue("text", out answer) || Convert.ToString(answer).Trim().Length == 0)
                     {
                         // The same status mapping as in `Words`. 503 and 404 mean off, 429 cap,
@@ -1140,10 +1140,10 @@ internal static class Translator
             }
         }
         Interlocked.Increment(ref calls);
-        string text2;
+        string arabic;
         // The whole flow, with the sentence already there, needs no website at all.
         if (Engine.Dev && Environment.GetEnvironmentVariable("PGBOOST_TRANSLATE_FAKE") == "1")
-            text2 = "ترجمة تجريبية من غير سيرفر: " + seen;
+            arabic = "ترجمة تجريبية من غير سيرفر: " + seen;
         else
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
@@ -1151,13 +1151,13 @@ internal static class Translator
             string[][] sent;
             // Context is sent only when it came from this same game.
             lock (recent) sent = recentGame == game ? recent.ToArray() : new string[0][];
-            text2 = Account.Fast(seen, style, game, sent, NamesFor(game, seen), delegate(string soFar)
+            arabic = Account.Fast(seen, style, game, sent, NamesFor(game, seen), delegate(string soFar)
             {
                 if (first < 0) first = clock.ElapsedMilliseconds;
                 if (partial != null) partial(soFar);
             });
-            r["road"] = text2 != null ? "fast" : "site";
-            if (text2 == null)
+            r["road"] = arabic != null ? "fast" : "site";
+            if (arabic == null)
             {
                 object answer; int code;
                 // The fallback request names the active game, not the one set by `Try`.
@@ -1165,7 +1165,7 @@ internal static class Translator
                 if (got == null || !got.TryGetValue("text", out answer)
                     || Convert.ToString(answer).Trim().Length == 0)
                 { r["why"] = code == 503 || code == 404 ? "off" : (code == 429 ? "cap" : (code == 401 ? "link" : "net")); return r; }
-                text2 = Convert.ToString(answer).Trim();
+                arabic = Convert.ToString(answer).Trim();
             }
             // `firstMs` stays -1 when no partial text arrived.
             r["firstMs"] = first; r["ms"] = clock.ElapsedMilliseconds;
@@ -1175,10 +1175,10 @@ internal static class Translator
         {
             // Past 400 entries the whole cache is dropped, not the oldest entries.
             if (cache.Count > 400) cache.Clear();      // a screen only ever comes back while it stays up
-            cache[key] = text2;
+            cache[key] = arabic;
         }
-        Learn(game, seen, text2);
-        r["text"] = text2;
+        Learn(game, seen, arabic);
+        r["text"] = arabic;
         return r;
     }
     public static Dictionary<string, object> Try(string text)
