@@ -14,7 +14,7 @@ using Xunit;
 public sealed class App : IDisposable
 {
     public static readonly string Root = FindRoot();
-    public static readonly string Exe = Path.Combine(Root, "002_part", "bin", "Release", "net48", "PiGamerBoost.exe");
+    public static readonly string Exe = Path.Combine(Root, "PiGamerBoost", "bin", "Release", "net48", "PiGamerBoost.exe");
     public readonly string Home, Url, Token;
     readonly string opened;   // what the opener (xdg-open) was handed, a line each
     readonly Process proc;

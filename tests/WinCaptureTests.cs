@@ -11,7 +11,7 @@ public class WinCaptureTests
     {
         var d = App.Root;
         // The build of the test project's configuration, else whichever was built last.
-        var found = new[] { "Release", "Debug" }.Select(c => Path.Combine(d, "001_part", "bin", c, "net48", "WinCapture.exe"))
+        var found = new[] { "Release", "Debug" }.Select(c => Path.Combine(d, "WinCapture", "bin", c, "net48", "WinCapture.exe"))
                                                .Where(File.Exists).OrderByDescending(File.GetLastWriteTimeUtc).ToList();
         Assert.NotEmpty(found);
         return found[0];
